@@ -167,7 +167,7 @@ public class ReplayControler : GameControler {
 			case LogControler.EventType.COUNTER:
 			case LogControler.EventType.FALL:
 				replayPanelEvent.text = current.eventType.ToString();
-				if (current.status == LogControler.EventStatus.COMPLAINED) {
+				if (current.status == LogControler.EventStatus.DONE) {
                                         var buf = logCtrl.JsonToVector3(current.data, "offset");
 					DisplayMove((Move)current.eventType, buf);
 				}
