@@ -82,7 +82,7 @@ public class LogControler
 
     //MISE EN LIGNE
 
-    string m_FtpHost = "ftp://ftp.phpnet.org/";
+    string m_FtpHost = Environment.GetEnvironmentVariable("SONOTRIS_FTP_HOST") ?? "ftp://ftp.phpnet.org/";
     string m_FtpUsername = "loguser_upload";
     string m_FtpPassword = "<FTP_PASSWORD>";
 
@@ -164,8 +164,8 @@ public class LogControler
 
     public void StartLog(string fname, Mode m)
     {
-        filename = fname;
         StopLog ();
+        filename = fname;
         mode = m;
         try
         {
@@ -313,7 +313,7 @@ public class LogControler
         // Creation of the list
         logEntries = new List<LogEntry>();
         string entry;
-        while((entry = reader.ReadLine()) != null)
+        while((entry = reader.ReadLine()) != null && entry != "]")
         {
             LogEntry le = new LogEntry();
             JsonToEntry(entry, out le.tick, out le.eventType, out le.status, out le.data);
