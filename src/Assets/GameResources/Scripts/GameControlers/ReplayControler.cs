@@ -54,7 +54,21 @@ public class ReplayControler : GameControler {
 		int mult = (forward)?1:-1;
 		tetromino.MoveBy(offset*mult);
 	}
+	//the board back to empty: every cube goes back to the pool
 	public void ResetGame() {
+		foreach (GameObject go in grid) {
+			if (go != null) CubesPool.GetInstance().ReleaseCube(go);
+		}
+		if (tetromino != null) CubesPool.GetInstance().ReleaseCubes(tetromino.cubes);
+		foreach (Tetromino t in announced) {
+			CubesPool.GetInstance().ReleaseCubes(t.cubes);
+		}
+		if (cubes != null) CubesPool.GetInstance().ReleaseCubes(cubes.ToArray());
+		grid = new GameObject[Data.BoardWidth, Data.BoardHeight];
+		tetromino = null;
+		announced.Clear();
+		cubes = null;
+		current = null;
 	}
 
 	void MakesCubesRise(uint line) {
@@ -118,6 +132,7 @@ public class ReplayControler : GameControler {
                 Vector3 pos;
                 Color col;
 		GameObject go;
+		if (cubes == null) cubes = new List<GameObject>();
 
 		switch (current.eventType) {
 			case LogControler.EventType.MIDI:
@@ -190,7 +205,7 @@ public class ReplayControler : GameControler {
 				name = logCtrl.JsonToName(current.data);
 				replayPanelEvent.text = "RELEASE " + name;		
 				if (forward) {
-					go = GetCubeInList(cubes, current.data, false);
+					go = GetCubeInList(cubes, current.data, true);
 					CorrectColor(go, current.data);
 					CorrectPosition(go.transform.localPosition, current.data);
 					int x = Mathf.RoundToInt(go.transform.localPosition.x);
@@ -292,6 +307,7 @@ public class ReplayControler : GameControler {
 						foreach( GameObject g in grid) {
 							if (g != null) cubes.Add(g);	
 						}
+						grid = new GameObject[Data.BoardWidth, Data.BoardHeight];
 					} else {
 						foreach(GameObject goo in cubes) {
  							int x = Mathf.RoundToInt(goo.transform.localPosition.x);
@@ -382,10 +398,20 @@ public class ReplayControler : GameControler {
 		Scoring.GetInstance().ResetScore();
 	}
 
+	//an entry fetched but not yet due was never replayed: turning round must not count it
+	void SkipCurrent() {
+		if (current != null) {
+			LogControler.GetInstance().SetForward(!forward);
+			LogControler.GetInstance().GetNextEntry();
+			current = null;
+		}
+	}
+
 	public void PlayForward(bool isOn) {
 		OnToggleValueChanged(replayPanelPlayForward);
 		if(replayPanelPlayForward.isOn) {
 			if (!forward) TetrisSoundControler.GetInstance().StopAllMidiEvents();
+			if (!forward) SkipCurrent();
 			forward = true;
 			LogControler.GetInstance().SetForward(true);
 		}
@@ -393,6 +419,7 @@ public class ReplayControler : GameControler {
 	public void StepForward() {
 		if (paused) {
 			if (!forward) TetrisSoundControler.GetInstance().StopAllMidiEvents();
+			if (!forward) SkipCurrent();
 			forward = true;
 			LogControler.GetInstance().SetForward(true);		
 			step = true;
@@ -410,6 +437,7 @@ public class ReplayControler : GameControler {
 	public void StepBackward() { 
 		if (paused) {
 			if (forward) TetrisSoundControler.GetInstance().StopAllMidiEvents();
+			if (forward) SkipCurrent();
 			forward = false;
 			LogControler.GetInstance().SetForward(false);		
 			step = true;
@@ -419,6 +447,7 @@ public class ReplayControler : GameControler {
 		OnToggleValueChanged(replayPanelPlayBackward);
 		if(replayPanelPlayBackward.isOn) {
 			if (forward) TetrisSoundControler.GetInstance().StopAllMidiEvents();
+			if (forward) SkipCurrent();
 			forward = false;
 			LogControler.GetInstance().SetForward(false);
 		}
