@@ -54,30 +54,26 @@ public class ReplayTests : IDisposable {
 
 	[Fact]
 	public void ForwardToTheEndTheBoardFollowsTheLog() {
-		string output = TestWorld.Output(() => {
+		using (TestWorld.Capture output = new TestWorld.Capture()) {
 			scene.replay.StartReplay(logFile);
 			scene.playForward.isOn = true;
 			for (int i = 0; i < GameRecorder.FirstRelease; i++) scene.Frame();
-			GameObject[,] grid = Grid();
-			for (int x = 0; x < 4; x++) {
-				Assert.StartsWith("I", grid[x, 0].name);
-				Assert.Equal(new Vector3(x, 0, 0), grid[x, 0].transform.localPosition);
-			}
+			Assert.EndsWith(" | I1(0, 0, 0) I0(1, 0, 0) I2(2, 0, 0) I3(3, 0, 0)", Snapshot());
 			for (int i = GameRecorder.FirstRelease; i < GameRecorder.LineCleared; i++) scene.Frame();
-			Assert.Equal("J3(4, 0, 0) L3(9, 0, 0)", string.Join(" ", Grid().Cast<GameObject>().Where(c => c != null).Select(c => c.name + c.transform.localPosition)));
+			Assert.EndsWith(" | J3(4, 0, 0) L3(9, 0, 0)", Snapshot());
 			Assert.Equal("Score 100\nLines 1\nLevel 0", scene.score.text);
 			for (int i = 0; i < 20; i++) scene.Frame();
-		});
+			Assert.DoesNotContain("Error !", output.Text);
+		}
 		Assert.Equal("*** REPLAY OVER ! ***", scene.eventText.text);
 		Assert.Equal(Path.GetFileNameWithoutExtension(logFile), scene.filename.text);
-		Assert.DoesNotContain("Error !", output);
 		Assert.Contains("PostMIDI synth on TetrisSoundControler NOTE_ON:1:60:90", AkSoundEngine.record);
 		Assert.Contains("Post line1 on BackgroundAndSpeacker", AkSoundEngine.record);
 	}
 
 	[Fact]
 	public void BackwardAndTurningRoundTheBoardFollows() {
-		string output = TestWorld.Output(() => {
+		using (TestWorld.Capture output = new TestWorld.Capture()) {
 			scene.replay.StartReplay(logFile);
 			Dictionary<int, string> states = PlayToTheEnd();
 			PlayTo(GameRecorder.LastLaunch - 2, states);
@@ -99,15 +95,15 @@ public class ReplayTests : IDisposable {
 			Assert.Equal(states[GameRecorder.FirstRelease - 2], Snapshot());
 			PlayTo(0, states);
 			scene.Frame();
-		});
+			Assert.DoesNotContain("Error !", output.Text);
+		}
 		Assert.Equal("*** REPLAY OVER ! ***", scene.eventText.text);
 		Assert.Equal(" | ", Snapshot());
-		Assert.DoesNotContain("Error !", output);
 	}
 
 	[Fact]
 	public void RewindAndUnwindEmptyTheBoardAndThePKeyPauses() {
-		string output = TestWorld.Output(() => {
+		using (TestWorld.Capture output = new TestWorld.Capture()) {
 			scene.replay.StartReplay(logFile);
 			Dictionary<int, string> states = PlayToTheEnd();
 			scene.replay.Rewind();
@@ -124,22 +120,22 @@ public class ReplayTests : IDisposable {
 			scene.Frame();
 			Input.keysHeld.Remove(KeyCode.P);
 			scene.Frame();
-		});
+			Assert.DoesNotContain("Error !", output.Text);
+		}
 		Assert.True(scene.pause.isOn);
 		Assert.Equal(GameRecorder.LineCleared, Frame());
-		Assert.DoesNotContain("Error !", output);
 	}
 
 	[Fact]
 	public void AnEmptyLogIsReported() {
 		string empty = Path.Combine(Application.persistentDataPath, "empty.log");
 		File.WriteAllText(empty, "");
-		string output = TestWorld.Output(() => {
+		using (TestWorld.Capture output = new TestWorld.Capture()) {
 			scene.replay.StartReplay(empty);
 			scene.playForward.isOn = true;
 			scene.Frame();
-		});
-		Assert.Contains("your file seems to be empty", output);
+			Assert.Contains("your file seems to be empty", output.Text);
+		}
 		Assert.Equal("*** REPLAY OVER ! ***", scene.eventText.text);
 	}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -30,16 +31,29 @@ static class TestWorld {
 		return Application.persistentDataPath;
 	}
 
-	// what the code prints through Debug while the action runs
-	public static string Output(Action action) {
-		TextWriter console = Console.Out;
-		StringWriter output = new StringWriter();
-		Console.SetOut(TextWriter.Synchronized(output));
-		try {
-			action();
-		} finally {
-			Console.SetOut(console);
+	// the entries of a log of the log folder, read by LogControler as a replay does
+	public static List<LogControler.LogEntry> ReadLog(string name) {
+		LogControler log = LogControler.GetInstance();
+		log.StartLog(Path.Combine(Application.persistentDataPath, "SonoTrisLogs", name), LogControler.Mode.READER);
+		log.SetForward(true);
+		List<LogControler.LogEntry> entries = new List<LogControler.LogEntry>();
+		for (LogControler.LogEntry e = log.GetNextEntry(); e != null; e = log.GetNextEntry()) {
+			entries.Add(e);
 		}
-		return output.ToString();
+		return entries;
+	}
+
+	// captures what the code prints through Debug, from any thread, until disposed
+	public sealed class Capture : IDisposable {
+		readonly TextWriter console = Console.Out;
+		readonly StringWriter output = new StringWriter();
+		readonly TextWriter sync;
+
+		public Capture() {
+			sync = TextWriter.Synchronized(output);
+			Console.SetOut(sync);
+		}
+		public string Text { get { lock (sync) return output.ToString(); } }
+		public void Dispose() { Console.SetOut(console); }
 	}
 }
