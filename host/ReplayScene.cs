@@ -26,11 +26,11 @@ public class ReplayScene {
 		foreach (FieldInfo f in typeof(TetrisSoundControler).GetFields()) {
 			if (f.FieldType == typeof(AK.Wwise.Event)) f.SetValue(sound, new AK.Wwise.Event { name = f.Name });
 		}
-		Add<Transform>("BackgroundAndSpeacker", null);
+		Add("BackgroundAndSpeacker", null);
 		score = Add<Text>("ScorePanel", null);
 		score.gameObject.AddComponent<ScorePanel>();
 
-		Transform panel = Add<Transform>("ReplayPanel", null, "replayPanel");
+		Transform panel = Add("ReplayPanel", null, "replayPanel").transform;
 		filename = Add<Text>("Filename", panel, "replayPanelFilename");
 		frame = Add<Text>("Frame", panel, "replayPanelFrame");
 		eventText = Add<Text>("Event", panel, "replayPanelEvent");
@@ -49,12 +49,15 @@ public class ReplayScene {
 		Send("Start");
 	}
 
-	T Add<T>(string name, Transform parent, string tag = null) where T : Component {
+	GameObject Add(string name, Transform parent, string tag = null) {
 		GameObject go = new GameObject(name);
 		go.tag = tag;
 		go.transform.SetParent(parent);
 		objects.Add(go);
-		return typeof(T) == typeof(Transform) ? go.GetComponent<T>() : go.AddComponent<T>();
+		return go;
+	}
+	T Add<T>(string name, Transform parent, string tag = null) where T : Component {
+		return Add(name, parent, tag).AddComponent<T>();
 	}
 
 	void Send(string message) {
