@@ -93,11 +93,12 @@ public class LogTests : IDisposable {
 			try {
 				for (int i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
 				string file = Path.Combine(logs, "game.log");
-				File.WriteAllText(file, "[{\"currentTick\":1, \"event\":\"ENDGAME\", \"status\":\"DONE\", \"data\":null}]");
+				string text = "[{\"currentTick\":1, \"event\":\"ENDGAME\", \"status\":\"DONE\", \"data\":null}]";
+				File.WriteAllText(file, text);
 				for (int i = 0; i < 400 && (File.Exists(file) || File.Exists(file + ".gz")); i++) Frames(1);
 				Assert.Empty(Directory.GetFiles(logs));
 				using (GZipStream gz = new GZipStream(File.OpenRead(Path.Combine(served, "game.log.gz")), CompressionMode.Decompress)) {
-					Assert.Equal("[{\"currentTick\":1, \"event\":\"ENDGAME\", \"status\":\"DONE\", \"data\":null}]", new StreamReader(gz).ReadToEnd());
+					Assert.Equal(text, new StreamReader(gz).ReadToEnd());
 				}
 			} finally {
 				server.Kill();
