@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -36,12 +37,16 @@ public class LogTests : IDisposable {
 		log.StartGame(0);
 		log.Action(GameControler.Move.LEFT, LogControler.EventStatus.DONE, new Vector3(-1, 0, 0));
 		log.Score(40, 1, 0, false);
+		log.StatAsteroid(7, 3, 0.5f, true, "hit", "left", 0f);
+		CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+		log.BpmChange(120.5f);
+		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 		//starting a log closes the one open
 		log.StartLog(second, LogControler.Mode.WRITER);
 		log.StopLog();
 		Assert.Empty(Directory.GetFiles(logs, "*.lock"));
 
-		string[] events = { "STARTGAME", "LEFT", "SCORE", "ENDGAME" };
+		string[] events = { "STARTGAME", "LEFT", "SCORE", "ASTEROID_EXPLOSION", "BPM", "ENDGAME" };
 		using (JsonDocument json = JsonDocument.Parse(File.ReadAllText(Path.Combine(logs, first)))) {
 			Assert.Equal(events, json.RootElement.EnumerateArray().Select(e => e.GetProperty("event").GetString()));
 		}
@@ -51,6 +56,10 @@ public class LogTests : IDisposable {
 		Assert.Equal(new Vector3(-1, 0, 0), log.JsonToVector3(entries[1].data, "offset"));
 		Assert.Equal(LogControler.EventStatus.PENDING, entries[2].status);
 		Assert.Equal(40u, log.JsonToUint(entries[2].data, "score"));
+
+		//a log that can't be created leaves nothing open to write to or close
+		log.StartLog(Path.Combine("missing", second), LogControler.Mode.WRITER);
+		log.StopLog();
 	}
 
 	[Fact]

@@ -65,6 +65,7 @@ public class TetrominoTests : IDisposable {
 
 	[Fact]
 	public void MoveByMoveToAndTheBottomOffset() {
+		board.transform.localPosition = V(2, -30);
 		Tetromino t = New(board.transform, "J", V(4, 18));
 		Assert.Equal(new[] { V(4, 18), V(3, 18), V(5, 18), V(3, 19) }, Positions(t));
 		t.MoveBy(V(1, -2));

@@ -182,6 +182,7 @@ public class LogControler
         {
             Debug.Log ("Can not open/create file " + fname);
             Debug.Log (e.ToString ());
+            mode = Mode.NONE;
         }
     }
 
@@ -471,7 +472,7 @@ public class LogControler
     }
     private string FloatToJson(float num, string paramName)
     {
-        return "\"" + paramName + "\":" + num;
+        return "\"" + paramName + "\":" + num.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     private string NameToJson(string name, string paramName = "name")
@@ -563,7 +564,7 @@ public class LogControler
     {
         return "{\"sample\":" + sample   
             + ", \"reactionTime\":" + reactionTime.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
-            + ", \"success\":"+ success 
+            + ", \"success\":"+ (success ? "true" : "false") 
             + ", \"state\":\""+ state
             + "\", \"direction\":\"" + direction
             + "\", \"soundShift\":" + soundShift.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + "}";

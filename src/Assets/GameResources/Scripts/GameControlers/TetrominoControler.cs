@@ -44,7 +44,7 @@ public class Tetromino {
 		Vector3 bottom = cubes[0].transform.localPosition;
 		offset = bottom;
 		for (int i =1; i < cubes.Length; i++) {
-			if (cubes[i].transform.position.y < bottom.y) { 
+			if (cubes[i].transform.localPosition.y < bottom.y) { 
 				bottom = cubes[i].transform.localPosition;
 			}
 		}
