@@ -182,6 +182,8 @@ public class LogControler
         {
             Debug.Log ("Can not open/create file " + fname);
             Debug.Log (e.ToString ());
+            // what was opened is closed here, as StopLog would have done
+            if (reader != null) reader.Close ();
             mode = Mode.NONE;
         }
     }
