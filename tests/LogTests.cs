@@ -38,9 +38,10 @@ public class LogTests : IDisposable {
 		log.Action(GameControler.Move.LEFT, LogControler.EventStatus.DONE, new Vector3(-1, 0, 0));
 		log.Score(40, 1, 0, false);
 		log.StatAsteroid(7, 3, 0.5f, true, "hit", "left", 0f);
+		CultureInfo culture = CultureInfo.CurrentCulture;
 		CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
 		log.BpmChange(120.5f);
-		CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+		CultureInfo.CurrentCulture = culture;
 		//starting a log closes the one open
 		log.StartLog(second, LogControler.Mode.WRITER);
 		log.StopLog();
