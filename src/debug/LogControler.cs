@@ -910,8 +910,8 @@ public class LogControler
         Debug.Log ("Create <" + statsHolesFilename + "> file");
         StreamWriter statsHolesWriter = new StreamWriter(statsHolesFilename, false);
         statsHolesWriter.WriteLine ("frame,holes");
-        int nbCol = 10;
-        int nbLines = 20;
+        int nbCol = Data.BoardWidth;
+        int nbLines = Data.BoardHeight;
         bool[,] map = new bool[nbCol, nbLines];
         foreach (LogEntry entry in logEntries) {
             if (entry.eventType == EventType.RELEASE_CUBE) {

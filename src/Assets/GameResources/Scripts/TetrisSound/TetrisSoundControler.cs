@@ -97,7 +97,7 @@ public class TetrisSoundControler : MonoBehaviour {
 
 	public void TriggerMusicEvent(MusicEv me) {
 		if (me == MusicEv.PLAY) {
-			play.Post(gameObject, 0x10100, PlayEventCallback, null); // MIDI events and beat sync
+			play.Post(gameObject, (uint)(AkCallbackType.AK_MIDIEvent | AkCallbackType.AK_MusicSyncBeat), PlayEventCallback, null); // MIDI events and beat sync
 		} else {
 			MusicEvents[me].Post(gameObject);
 		}
