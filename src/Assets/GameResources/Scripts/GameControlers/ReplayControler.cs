@@ -183,8 +183,7 @@ public class ReplayControler : GameControler {
 			case LogControler.EventType.FALL:
 				replayPanelEvent.text = current.eventType.ToString();
 				if (current.status == LogControler.EventStatus.DONE) {
-                                        var buf = logCtrl.JsonToVector3(current.data, "offset");
-					DisplayMove((Move)current.eventType, buf);
+					DisplayMove((Move)current.eventType, logCtrl.JsonToVector3(current.data, "offset"));
 				}
 				break;
 			case LogControler.EventType.RELEASE_TETRO:
@@ -348,9 +347,8 @@ public class ReplayControler : GameControler {
 	GameObject GetCubeInList(List<GameObject> cubes, string data, bool remove) {
 		foreach(GameObject go in cubes) {
 			if (CorrectName(go, data, false)) {
-				GameObject o = go;
 				if (remove) cubes.Remove(go);
-				return o;
+				return go;
 			}
 		}
 		ReplayError("Cube "+LogControler.GetInstance().JsonToName(data)+" not found !");
